@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
+using System.Threading.Tasks;
 using Microsoft.Deployment.WindowsInstaller;
 using Npgsql;
 using Newtonsoft.Json;
@@ -14,6 +15,37 @@ namespace AICustomAction
 {
     public partial class CustomActions
     {
+        private static readonly HttpClient restClient = new HttpClient();
+
+        /// <summary>
+        /// Asks the relay for a token with the public key in json. On success the token becomes
+        /// restClient's bearer authorization and "ok" is returned; otherwise the status code's
+        /// text, or an empty string after an exception.
+        /// </summary>
+        private static string GetToken(string json, Session session)
+        {
+            string result = string.Empty;
+            try
+            {
+                HttpResponseMessage relayResponse = Task.Run(() => restClient.PostAsync("GetToken", new StringContent(json, System.Text.Encoding.UTF8, "application/json"))).Result;
+                session.Log(string.Format("GetToken(): Response StatusCode:'{0}', relayResponse IsSuccessStatusCode: '{1}' ", relayResponse.StatusCode, relayResponse.IsSuccessStatusCode));
+                if (relayResponse.IsSuccessStatusCode)
+                {
+                    string token = Task.Run(() => relayResponse.Content.ReadAsStringAsync()).Result.Replace('"', ' ').Trim();
+                    restClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                    result = "ok";
+                }
+                else
+                {
+                    result = relayResponse.StatusCode.ToString();
+                }
+            }
+            catch (Exception ex)
+            {
+                session.Log(string.Format("GetToken(): Error: '{0}'", ex.Message));
+            }
+            return result;
+        }
 
         /// <summary>
         /// Copies settings from an existing relay appsettings.json into installer properties so an

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Microsoft.Deployment.WindowsInstaller;
-using Microsoft.Web.Administration;
 using System.ServiceProcess;
 using System.Management;
 using System.Xml;

@@ -298,12 +298,12 @@ namespace AICustomAction
                 {
                    
                     string appsettingsNewFilePath = Path.Combine(directoryPath, appsettingsNewFile);
-                    // UpdateAppSettings runs only after a successful rename, so it always works on
+                    // UpdateRelaySettings runs only after a successful rename, so it always works on
                     // the live file name.
                     File.Move(appsettingsFilePath, appsettingsNewFilePath);
 
-                    // Call UpdateAppSettings to update values
-                    UpdateAppSettings(session);
+                    // Call UpdateRelaySettings to update values
+                    UpdateRelaySettings(session);
                 }
                 else
                 {

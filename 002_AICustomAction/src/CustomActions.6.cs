@@ -68,10 +68,11 @@ namespace AICustomAction
                 }
                 session.Log("Get3CXPathsAndUpdateJsonNew(): Updating the 3CX paths in the appsettings.json.new file");
                 var jsonPath = @"C:\Program Files\LanvoLix\3CX LanvoLix Relay\appsettings.json.new";
-                // The file is rewritten only when it exists and the ISAPPSETTINGSFILEEXISTS
-                // property is exactly "true". Otherwise the paths are worked out but never saved.
+                // The file is rewritten only when it exists and the APPSETTINGSFILEEXISTS
+                // property, set by GetRelaySettings, is exactly "true". Otherwise the paths are
+                // worked out but never saved.
                 if (File.Exists(jsonPath)
-                    && session["ISAPPSETTINGSFILEEXISTS"] == "true")
+                    && session["APPSETTINGSFILEEXISTS"] == "true")
                 {
                     session.Log("Get3CXPathsAndUpdateJsonNew(): Appsetting is updating");
                     string appsettingsfilepath = @"C:\Program Files\LanvoLix\3CX LanvoLix Relay\appsettings.json.new";

@@ -5,8 +5,20 @@ using Newtonsoft.Json;
 
 namespace AICustomAction
 {
-    public class CustomActions
+    public partial class CustomActions
     {
+        /// <summary>
+        /// Sets PCNAME, the machine name that RunScript puts in place of its windomain and PCName
+        /// tokens.
+        /// </summary>
+        [CustomAction]
+        public static ActionResult CustomAction1(Session session)
+        {
+            session["PCNAME"] = Environment.MachineName;
+            session.Log("CustomAction1(): PCNAME:" + session["PCNAME"]);
+            return ActionResult.Success;
+        }
+
         [CustomAction]
         public static ActionResult UpdateJWTSettings(Session session)
         {

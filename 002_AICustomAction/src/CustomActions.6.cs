@@ -301,10 +301,9 @@ namespace AICustomAction
                 }
                 else if (sqlType == "mysql")
                 {
-                    // Any text matching the database name is replaced with "master". A MySQL
-                    // server normally has no schema named master, so that connection may fail, and
-                    // the catch then reports false.
-                    using (MySqlConnection connection = new MySqlConnection(connectionString.Replace(dataBaseName, "master")))
+                    // MySQL has no master schema: the connection string is used as given, and
+                    // INFORMATION_SCHEMA lists every schema the user can see.
+                    using (MySqlConnection connection = new MySqlConnection(connectionString))
                     using (MySqlCommand command = new MySqlCommand("SELECT COUNT(*) SCHEMA_NAME FROM INFORMATION_SCHEMA.SCHEMATA WHERE SCHEMA_NAME=@name", connection))
                     {
                         command.Parameters.AddWithValue("@name", dataBaseName);

@@ -347,7 +347,18 @@ namespace PrireDor.Utilities
                     if (IsDaemonRunning())
                     {
                         WriteInfo("Shutting down relay...");
+
+                        BashCmd($"systemctl stop lanvolix_relay.service");
+
                         int tryCount = 0;
+                        while (!result && tryCount < 10)
+                        {
+                            tryCount++;
+                            Console.WriteLine("waiting for Relay to stop...");
+                            Thread.Sleep(3000);
+                            result = !IsDaemonRunning();
+                        }
+
                         if (result && processId != 0) KillProcess(processId);
                         if (result) WriteInfo("Daemon has shut down.");
                     }
@@ -411,7 +422,7 @@ namespace PrireDor.Utilities
                 ShowRestartingMsg(5);
                 Log.Warning($"Shutting down Relay daemon {LINUX_DAEMON_SERVICE_FILE}");
 
-                if (LinuxDaemonStop(processId, out error))
+                if (!LinuxDaemonStop(processId, out error))
                 {
                     Log.Error("Relay daemon {serviceName} failed to stop", LINUX_DAEMON_SERVICE_FILE);
                 }
@@ -653,9 +664,9 @@ namespace PrireDor.Utilities
                 }
 
                 WriteInfo("Check if iptables port " + port + " is open");
-                // grep matches the port anywhere in the rule listing, so port 80 is also found
-                // inside an existing 8080 rule and the append is then skipped.
-                var strResult = BashCmd($"sudo iptables -nL | grep {port}");    //Check if the port is already open
+                // grep matches the whole "dpt:port" word, so an existing 8080 rule doesn't count as
+                // one for port 80.
+                var strResult = BashCmd($"sudo iptables -nL | grep -w dpt:{port}");    //Check if the port is already open
                 if (string.IsNullOrWhiteSpace(strResult))
                 {
                     WriteInfo("Update iptables");

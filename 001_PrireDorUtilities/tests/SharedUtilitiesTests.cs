@@ -143,7 +143,8 @@ public class SharedUtilitiesTests : UtilitiesTest
     [Fact]
     public void BashCmdAndShellHelper_ReturnOutputWithDoubleQuotesKept()
     {
-        Assert.Equal("a  b\n", Capture(() => Assert.Equal("a  b\n", Utils.BashCmd("echo \"a  b\""))).Split('\n', 2)[1]);
+        string output = Capture(() => Assert.Equal("a  b\n", Utils.BashCmd("echo \"a  b\"")));
+        Assert.Equal("Bash command: echo \"a  b\"\na  b\n", output);
         Assert.Equal("x\n", "printf \"x\\n\"".Bash());
     }
 

@@ -75,12 +75,11 @@ namespace AICustomAction.Tests
             Run("rm", "-rf", relay.CxAppPath, Upload);
         }
 
-        private Session Publish(string product, string key = RelayFixture.PublicKey)
+        private void Publish(string product, string key = RelayFixture.PublicKey)
         {
             var session = NewSession("ProductName", product, "PROTOCOL", "http", "RELAYIP", "127.0.0.1", "RELAYPORT", relay.Port.ToString(),
                 "JWTPUBLICKEY", key, "TempFolder", Path.GetFullPath("temp"), "FINALCONNECTIONSTRING", "Server=db;Database=dialer");
             Assert.Equal(ActionResult.Success, CustomActions.PublishCFD(session));
-            return session;
         }
 
         private static void Zip(string path, string entry)

@@ -14,11 +14,11 @@ var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = ar
 var app = builder.Build();
 
 var tokens = new ConcurrentDictionary<string, bool>();
-var utils = new SharedUtilities();
+bool isWindows = new SharedUtilities().GetPlatform() == OSPlatform.Windows;
 string publicKey = app.Configuration["Jwt:PublicKey"] ?? "";
 string cxAppPath = app.Configuration["3CX:CXAppPath"] ?? "";
 string cfdRootPath = cxAppPath + "/CallFlowApps/";
-string uploadPath = (utils.GetPlatform() == OSPlatform.Windows ? SharedUtilities.WIN_RELAY_ROOT_PATH : SharedUtilities.LINUX_RELAY_ROOT_PATH) + "/Upload";
+string uploadPath = (isWindows ? SharedUtilities.WIN_RELAY_ROOT_PATH : SharedUtilities.LINUX_RELAY_ROOT_PATH) + "/Upload";
 
 // Every endpoint but GetToken needs a token that GetToken issued.
 app.Use(async (context, next) =>
@@ -49,7 +49,7 @@ app.MapPost("/api/GetToken", async (HttpRequest request) =>
     return Results.Json(token);
 });
 
-app.MapGet("/api/GetServerOperatingSystem", () => Results.Json(utils.GetPlatform() == OSPlatform.Windows ? "WINDOWS" : "LINUX"));
+app.MapGet("/api/GetServerOperatingSystem", () => Results.Json(isWindows ? "WINDOWS" : "LINUX"));
 app.MapGet("/api/GetCFDVoiceAppRootPath", () => Results.Json(cfdRootPath));
 app.MapGet("/api/Get3cxBinPath", () => Results.Json(cxAppPath + "/Bin"));
 app.MapGet("/api/GetPromptsPath", () => Results.Json(cxAppPath + "/Prompts"));

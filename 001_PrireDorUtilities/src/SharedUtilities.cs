@@ -678,7 +678,7 @@ namespace PrireDor.Utilities
 
                 // The nft rule is added on every call, whether or not the iptables rule already
                 // existed, so repeated calls may add duplicate nft rules.
-                BashCmd($"sudo nft add rule inet filter input tcp dport {port} ACCEPT");
+                BashCmd($"sudo nft add rule inet filter input tcp dport {port} accept");
 
                 Result = true;
             }

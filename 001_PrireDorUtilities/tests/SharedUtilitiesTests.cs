@@ -99,10 +99,15 @@ public class SharedUtilitiesTests : UtilitiesTest
     {
         string Check(string port) => Utils.BashCmd($"iptables -C INPUT -p tcp --dport {port} -j ACCEPT && echo present");
         Utils.BashCmd("iptables -A INPUT -p tcp --dport 8080 -j ACCEPT");
+        // Debian's nftables.conf lays the inet filter table; where this machine has none, the test lays it.
+        bool laidTable = Utils.BashCmd("nft list table inet filter > /dev/null 2>&1 || echo absent") != "";
+        if (laidTable)
+            Utils.BashCmd("nft 'add table inet filter; add chain inet filter input { type filter hook input priority 0; policy accept; }'");
         try
         {
             Assert.True(Utils.OpenFirewallPort("80", out string error), error);
             Assert.Contains("present", Check("80"));
+            Assert.Contains("tcp dport 80 accept", Utils.BashCmd("nft list chain inet filter input"));
 
             Assert.False(Utils.OpenFirewallPort("80; reboot", out error));
             Assert.StartsWith("Invalid port", error);
@@ -110,6 +115,8 @@ public class SharedUtilitiesTests : UtilitiesTest
         finally
         {
             Utils.BashCmd("iptables -D INPUT -p tcp --dport 80 -j ACCEPT; iptables -D INPUT -p tcp --dport 8080 -j ACCEPT");
+            Utils.BashCmd(laidTable ? "nft delete table inet filter"
+                : "nft -a list chain inet filter input | grep 'tcp dport 80 accept' | tail -n 1 | awk '{print $NF}' | xargs -r nft delete rule inet filter input handle");
         }
     }
 

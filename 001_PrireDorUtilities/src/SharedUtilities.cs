@@ -95,7 +95,7 @@ namespace PrireDor.Utilities
                 int L2 = pbxValue.Length;
                 int diff = maxLength - L2;
 
-                string paddedPbx = pbxValue.PadRight(diff, ' ');
+                string paddedPbx = pbxValue.PadRight(L2 + diff, ' ');
                 pbxValue = paddedPbx.Replace(System.Environment.NewLine, string.Empty);
             }
             catch (Exception) { }
@@ -523,7 +523,8 @@ namespace PrireDor.Utilities
         /// <summary>
         /// Stops the service, waiting up to 30 seconds. If it is still not stopped, it finds and
         /// kills the hosting process, waits two seconds, then starts the service again. Only
-        /// invalid-operation and timeout exceptions are caught here; others reach the caller.
+        /// invalid-operation and timeout exceptions are caught here; others reach the caller. A
+        /// stop that times out goes on to the kill.
         /// </summary>
         public void WinServiceRestart()
         {
@@ -535,7 +536,14 @@ namespace PrireDor.Utilities
                     if (sc.Status != ServiceControllerStatus.Stopped && sc.Status != ServiceControllerStatus.StopPending)
                     {
                         sc.Stop();
-                        sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                        try
+                        {
+                            sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                        }
+                        catch (System.ServiceProcess.TimeoutException)
+                        {
+                            Console.WriteLine("Timeout: Service did not stop in the expected time.");
+                        }
                     }
 
                     // sc.Status is the value cached when the controller was created or last
@@ -567,7 +575,7 @@ namespace PrireDor.Utilities
             }
             catch (System.ServiceProcess.TimeoutException)
             {
-                Console.WriteLine("Timeout: Service did not stop in the expected time.");
+                Console.WriteLine("Timeout: Service did not start in the expected time.");
             }
         }
         /// <summary>
@@ -671,9 +679,9 @@ namespace PrireDor.Utilities
                 {
                     WriteInfo("Update iptables");
                     BashCmd("sudo iptables -A INPUT -p tcp --dport " + port + " --jump ACCEPT");
-                    // iptables-save is called after the append so the current rule set is written
-                    // out.
-                    BashCmd("sudo iptables-save");
+                    // iptables-save is called after the append so the current rule set is saved
+                    // where netfilter-persistent restores it at boot.
+                    BashCmd("sudo mkdir -p /etc/iptables && sudo iptables-save | sudo tee /etc/iptables/rules.v4");
                 }
 
                 // The nft rule is added on every call, whether or not the iptables rule already
@@ -759,7 +767,7 @@ namespace PrireDor.Utilities
                 {
                     // With several disks the serial numbers are joined with no separator, because
                     // all whitespace is removed.
-                    result = RunCommand("cmd", "/c wmic diskdrive get Serial Number");
+                    result = RunCommand("cmd", "/c wmic diskdrive get SerialNumber");
                     result = result.Replace("SerialNumber", "").Replace("\n", "").Replace("\r", "").Replace(" ", "").Replace(".", "");
                 }
                 else if (runtimeOs.Contains("Unix"))
@@ -1018,8 +1026,8 @@ namespace PrireDor.Utilities
         }
 
         /// <summary>
-        /// Scans each folder that whereis reports. Values set in one folder are overwritten by
-        /// later folders and later lines, so the last folder and line seen decide. The result goes
+        /// Scans each folder that whereis reports. A later var= line or DLL folder replaces an
+        /// earlier one; the defaults fill only what no folder or line has given. The result goes
         /// into the new settings file even when nothing was found.
         /// </summary>
         public void GetNginxConfPath()
@@ -1080,14 +1088,14 @@ namespace PrireDor.Utilities
                                         }
                                     }
                                 }
-                                else
+                                else if (string.IsNullOrEmpty(path))
                                 {
                                     path = "/var/lib/3cxpbx/Bin/nginx/conf/nginx.conf";
                                     sysPath = "/var/lib/3cxpbx/Bin/3CXPhoneSystem.ini";
                                 }
                             }
                         }
-                        else
+                        else if (string.IsNullOrEmpty(path))
                         {
                             path = "/var/lib/3cxpbx/Bin/nginx/conf/nginx.conf";
                             sysPath = "/var/lib/3cxpbx/Bin/3CXPhoneSystem.ini";
@@ -1098,7 +1106,7 @@ namespace PrireDor.Utilities
                         {
                             PSIniPath = fldPath;
                         }
-                        else
+                        else if (string.IsNullOrEmpty(PSIniPath))
                         {
                             PSIniPath = "/usr/lib/3cxpbx";
                         }

@@ -18,7 +18,7 @@ public static class ShellHelper
         // passed to bash -c.
         var escapedArgs = cmd.Replace("\"", "\\\"");
 
-        var process = new Process
+        using var process = new Process
         {
             StartInfo = new ProcessStartInfo
             {

@@ -70,7 +70,9 @@ public class SharedUtilitiesTests : UtilitiesTest
             Assert.Equal("/var/lib/3cxpbx/Bin/3CXPhoneSystem.ini", (string?)defaults["PSIniFilePath"]);
 
             Directory.CreateDirectory(pbx);
-            File.WriteAllText(pbx + "/3cxpbx.conf", "var=/srv/pbx\n");
+            // Lines after var= and a later folder with no conf keep what var= gave.
+            Directory.CreateDirectory("/etc/3cxpbx");
+            File.WriteAllText(pbx + "/3cxpbx.conf", "var=/srv/pbx\ninstance=1\n");
             var found = Run()!;
             Assert.Equal("/srv/pbx/Bin/nginx/conf/nginx.conf", (string?)found["NginxConfPath"]);
             Assert.Equal("/srv/pbx/Bin/3CXPhoneSystem.ini", (string?)found["PSIniFilePath"]);
@@ -80,6 +82,7 @@ public class SharedUtilitiesTests : UtilitiesTest
         {
             File.Delete(SharedUtilities.LINUX_CONFIG_NEW_PATH);
             if (Directory.Exists(pbx)) Directory.Delete(pbx, true);
+            if (Directory.Exists("/etc/3cxpbx")) Directory.Delete("/etc/3cxpbx", true);
         }
     }
 
@@ -101,12 +104,16 @@ public class SharedUtilitiesTests : UtilitiesTest
         Utils.BashCmd("iptables -A INPUT -p tcp --dport 8080 -j ACCEPT");
         // Debian's nftables.conf lays the inet filter table; where this machine has none, the test lays it.
         bool laidTable = Utils.BashCmd("nft list table inet filter > /dev/null 2>&1 || echo absent") != "";
+        const string rules = "/etc/iptables/rules.v4";
+        string? savedRules = File.Exists(rules) ? File.ReadAllText(rules) : null;
+        bool hadFolder = Directory.Exists("/etc/iptables");
         if (laidTable)
             Utils.BashCmd("nft 'add table inet filter; add chain inet filter input { type filter hook input priority 0; policy accept; }'");
         try
         {
             Assert.True(Utils.OpenFirewallPort("80", out string error), error);
             Assert.Contains("present", Check("80"));
+            Assert.Contains("--dport 80 -j ACCEPT", File.ReadAllText(rules));
             Assert.Contains("tcp dport 80 accept", Utils.BashCmd("nft list chain inet filter input"));
 
             Assert.False(Utils.OpenFirewallPort("80; reboot", out error));
@@ -115,6 +122,9 @@ public class SharedUtilitiesTests : UtilitiesTest
         finally
         {
             Utils.BashCmd("iptables -D INPUT -p tcp --dport 80 -j ACCEPT; iptables -D INPUT -p tcp --dport 8080 -j ACCEPT");
+            if (savedRules != null) File.WriteAllText(rules, savedRules);
+            else if (hadFolder) File.Delete(rules);
+            else Utils.BashCmd("rm -rf /etc/iptables");
             Utils.BashCmd(laidTable ? "nft delete table inet filter"
                 : "nft -a list chain inet filter input | grep 'tcp dport 80 accept' | tail -n 1 | awk '{print $NF}' | xargs -r nft delete rule inet filter input handle");
         }
@@ -212,7 +222,7 @@ public class SharedUtilitiesTests : UtilitiesTest
         Assert.Equal("Not Found", Utils.SplitCamelCase("NotFound"));
         Assert.Equal("404 Not Found", Utils.GetHttpResponseStatus(new HttpResponseMessage(HttpStatusCode.NotFound)));
         Assert.Equal("8801", Utils.GetDigits("port 88-01"));
-        Assert.Equal("https://10.0.0.1:8801", Utils.BuildPbxUrl("10.0.0.1"));
+        Assert.Equal("https://10.0.0.1:8801       ", Utils.BuildPbxUrl("10.0.0.1"));
     }
 
     [Fact]

@@ -327,9 +327,9 @@ namespace AICustomAction
                                     {
                                         if (Task.Run(() => relayResponse.Content.ReadAsStringAsync()).Result.Contains("true"))
                                         {
-                                            // This flag is shared by all three uploads and is
-                                            // never reset to false. A successful settings upload
-                                            // alone is enough for the publish step below to run.
+                                            // This flag is shared by all three uploads. The
+                                            // package upload below resets it, so the publish step
+                                            // runs only after the package itself uploaded.
                                             fileUploadStatus = true;
                                         }
                                         session.Log(string.Format("PublishCFD(): UploadFile fileUploadStatus:'{0}'", fileUploadStatus));
@@ -352,15 +352,13 @@ namespace AICustomAction
                                     multipart.Add(new ByteArrayContent(File.ReadAllBytes(sourceFile)), "files", Path.GetFileName(sourceFile));
                                     httpCommand = "UploadFile";
                                     session.Log(string.Format("PublishCFD(): multipart : '{0}'", multipart.ToString()));
+                                    fileUploadStatus = false;
                                     relayResponse = Task.Run(() => restClient.PostAsync(httpCommand, multipart)).Result;
                                     session.Log(string.Format("PublishCFD(): UploadFile Response StatusCode:'{0}', relayResponse IsSuccessStatusCode: '{1}' ", relayResponse.StatusCode, relayResponse.IsSuccessStatusCode));
                                     if (relayResponse.IsSuccessStatusCode)
                                     {
                                         if (Task.Run(() => relayResponse.Content.ReadAsStringAsync()).Result.Contains("true"))
                                         {
-                                            // Because the flag stays true from the settings
-                                            // upload, reaching this point does not prove that the
-                                            // package itself uploaded.
                                             fileUploadStatus = true;
                                         }
                                         session.Log(string.Format("PublishCFD(): UploadFile fileUploadStatus:'{0}'", fileUploadStatus));

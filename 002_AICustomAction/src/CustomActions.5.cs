@@ -235,9 +235,9 @@ namespace AICustomAction
         }
 
         /// <summary>
-        /// Renames the current settings file to the backup name, then swaps in the new one. If a
-        /// backup already exists, File.Move throws, the swap is skipped and only a log entry
-        /// remains.
+        /// Renames the current settings file to the backup name, then swaps in the new one; without
+        /// a new one the current file stays. If a backup already exists, File.Move throws, the swap
+        /// is skipped and only a log entry remains.
         /// </summary>
         public static void RenameAppsetting(Session session)
         {
@@ -250,7 +250,7 @@ namespace AICustomAction
 
                 string appsettingsFilePath = Path.Combine(directoryPath, appsettingsFile);
 
-                if (File.Exists(appsettingsFilePath))
+                if (File.Exists(appsettingsFilePath) && File.Exists(appsettingsFilePath + ".new"))
                 {
                     string appsettingsNewFilePath = Path.Combine(directoryPath, appsettingsNewFile);
                     // The new file may only take the settings name once this name is free.
@@ -267,7 +267,7 @@ namespace AICustomAction
                 }
                 else
                 {
-                    session.Log($"File '{appsettingsFilePath}' does not exist in the specified folder.");
+                    session.Log($"File '{appsettingsFilePath}' or '{appsettingsFilePath}.new' does not exist in the specified folder.");
                 }
             }
             catch (Exception e)
@@ -278,8 +278,7 @@ namespace AICustomAction
 
         /// <summary>
         /// Promotes the ".new" settings file to the live name. This relies on RenameAppsetting
-        /// having already moved the old file away. If no ".new" file exists, the relay is left with
-        /// no settings file, only a backup.
+        /// having already moved the old file away, which it does only when a ".new" file exists.
         /// </summary>
         public static void RenameNewAppsetting(Session session)
         {

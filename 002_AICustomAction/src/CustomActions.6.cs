@@ -105,7 +105,7 @@ namespace AICustomAction
             int intError = 0;
             try
             {
-                // Throws when DBTYPE is unset. The outer catch swallows that, and the action still
+                // Throws when DBTYPE is unset. The outer catch logs that, and the action still
                 // returns Success.
                 string sqlType = session["DBTYPE"].ToLower();
                 session.Log("DeployDatabaseForExporter():session[\"DBTYPE\"].ToLower() : " + sqlType);
@@ -135,11 +135,9 @@ namespace AICustomAction
                     CustomAction1(session);
                     if (System.IO.File.Exists(ScriptFilename))
                     {
-                        // The database is created while connected to master, so the catalog name
-                        // in the connection string is swapped for "master". Replace works on text,
-                        // so every occurrence of the name is changed, including one inside a
-                        // server or user name.
-                        intError += RunScript(ScriptFilename, DatabaseName, session["PCNAME"], session["FINALCONNECTIONSTRING"].Replace(DatabaseName, "master"), session);
+                        // The database is created while connected to master, so the catalog in
+                        // the connection string is set to "master".
+                        intError += RunScript(ScriptFilename, DatabaseName, session["PCNAME"], new SqlConnectionStringBuilder(session["FINALCONNECTIONSTRING"]) { InitialCatalog = "master" }.ConnectionString, session);
                     }
                 }
                 else if (sqlType == "mysql")
@@ -149,9 +147,8 @@ namespace AICustomAction
                     {
                         // The database= entry is removed so the first MySQL script can connect
                         // before the schema exists. Only the exact lowercase "database=" text
-                        // followed by MYSQLDATABASE is matched, and the error count from this call
-                        // is not added to intError.
-                        RunScriptMySQL(ScriptFilename, DatabaseName, session["FINALCONNECTIONSTRING"].Replace("database=" + session["MYSQLDATABASE"], ""), session);
+                        // followed by MYSQLDATABASE is matched.
+                        intError += RunScriptMySQL(ScriptFilename, DatabaseName, session["FINALCONNECTIONSTRING"].Replace("database=" + session["MYSQLDATABASE"], ""), session);
                     }
                 }
                 // Only the database-creation step can stop the deployment here. Even then the
@@ -267,6 +264,7 @@ namespace AICustomAction
             }
             catch (Exception ex)
             {
+                session.Log(string.Format("DeployDatabaseForExporter(): Exception: {0}", ex.Message));
             }
             // Every path returns Success, so a database deployment failure never rolls back the
             // install. Failures show only in the log.
@@ -287,8 +285,8 @@ namespace AICustomAction
                 if (sqlType == "sql")
                 {
                     // The target database may not exist yet, so the connection goes through
-                    // master. The name is replaced as text throughout the string.
-                    using (SqlConnection connection = new SqlConnection(connectionString.Replace(dataBaseName, "master")))
+                    // master.
+                    using (SqlConnection connection = new SqlConnection(new SqlConnectionStringBuilder(connectionString) { InitialCatalog = "master" }.ConnectionString))
                     using (SqlCommand command = new SqlCommand("SELECT COUNT(*) FROM MASTER.DBO.SYSDATABASES WHERE NAME = @name", connection))
                     {
                         command.Parameters.AddWithValue("@name", dataBaseName);
@@ -335,9 +333,10 @@ namespace AICustomAction
             try
             {
                 System.IO.FileInfo file = new System.IO.FileInfo(ScriptPath);
-                // The reader from OpenText is never disposed, so the file handle stays open until
-                // finalization.
-                Script = file.OpenText().ReadToEnd();
+                using (System.IO.StreamReader reader = file.OpenText())
+                {
+                    Script = reader.ReadToEnd();
+                }
                 // Every literal occurrence of these tokens is replaced, in object names and in
                 // comments alike. They run in order, so a catalog or PC name that itself contains
                 // "windomain", "PCName" or "LanvoLix" is rewritten again by a later replace.
@@ -372,7 +371,10 @@ namespace AICustomAction
             try
             {
                 System.IO.FileInfo file = new System.IO.FileInfo(ScriptPath);
-                Script = file.OpenText().ReadToEnd();
+                using (System.IO.StreamReader reader = file.OpenText())
+                {
+                    Script = reader.ReadToEnd();
+                }
                 Script = Script.Replace("3CX Exporter", Database);
                 session.Log(string.Format("RunScript(): script: {0},database name:{1},script paath:{2}", Script, Database, file));
                 intError += CreateSQLObjs(Script, scriptFile, ConnectionString, session, "mysql");

@@ -81,6 +81,9 @@ namespace AICustomAction.Tests
         {
             LinkRelayDirSpellings();
             Write(RelayDir + "/appsettings.json", "{ \"old\": true }");
+            // Without a new file the live one stays where it is.
+            CustomActions.RenameAppsetting(NewSession("APPSETTINGSFILEEXISTS", "true"));
+            Assert.False(File.Exists(RelayDir + "/appsettings_backup.json"));
             Write(RelayDir + "/appsettings.json.new", RelaySettings);
 
             CustomActions.RenameAppsetting(NewSession("APPSETTINGSFILEEXISTS", "true", "VOICEMAILBUFFER", "77", "JWTENABLE", "false"));

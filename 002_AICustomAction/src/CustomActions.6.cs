@@ -333,10 +333,7 @@ namespace AICustomAction
             try
             {
                 System.IO.FileInfo file = new System.IO.FileInfo(ScriptPath);
-                using (System.IO.StreamReader reader = file.OpenText())
-                {
-                    Script = reader.ReadToEnd();
-                }
+                Script = System.IO.File.ReadAllText(ScriptPath);
                 // Every literal occurrence of these tokens is replaced, in object names and in
                 // comments alike. They run in order, so a catalog or PC name that itself contains
                 // "windomain", "PCName" or "LanvoLix" is rewritten again by a later replace.
@@ -371,10 +368,7 @@ namespace AICustomAction
             try
             {
                 System.IO.FileInfo file = new System.IO.FileInfo(ScriptPath);
-                using (System.IO.StreamReader reader = file.OpenText())
-                {
-                    Script = reader.ReadToEnd();
-                }
+                Script = System.IO.File.ReadAllText(ScriptPath);
                 Script = Script.Replace("3CX Exporter", Database);
                 session.Log(string.Format("RunScript(): script: {0},database name:{1},script paath:{2}", Script, Database, file));
                 intError += CreateSQLObjs(Script, scriptFile, ConnectionString, session, "mysql");

@@ -88,15 +88,12 @@ namespace PrireDor.Utilities
         }
         public string BuildPbxUrl(string ip)
         {
-            string pbxValue = "https://" + ip + ":8801";
+            string pbxValue = "https://" + ip + ":" + DEFAULT_RELAY_PORT;
             try
             {
-                var maxLength = "https://999.999.999.999:8801".Length;
-                int L2 = pbxValue.Length;
-                int diff = maxLength - L2;
+                var maxLength = ("https://999.999.999.999:" + DEFAULT_RELAY_PORT).Length;
 
-                string paddedPbx = pbxValue.PadRight(L2 + diff, ' ');
-                pbxValue = paddedPbx.Replace(System.Environment.NewLine, string.Empty);
+                pbxValue = pbxValue.PadRight(maxLength, ' ').Replace(System.Environment.NewLine, string.Empty);
             }
             catch (Exception) { }
             return pbxValue;
@@ -196,8 +193,7 @@ namespace PrireDor.Utilities
                 string result = BashCmd("dig +short myip.opendns.com @resolver1.opendns.com");
                 if (!string.IsNullOrWhiteSpace(result))
                 {
-                    List<string> L2 = result.Split('.').ToList();
-                    if (L2.Count() == 4)
+                    if (result.Split('.').Length == 4)
                         PublicIP = result;
                 }
             }
@@ -219,8 +215,7 @@ namespace PrireDor.Utilities
                 if (!string.IsNullOrWhiteSpace(result))
                 {
                     string[] parts = result.Split(" ");
-                    List<string> L2 = parts[0].Split('.').ToList();
-                    if (L2.Count() == 4)
+                    if (parts[0].Split('.').Length == 4)
                         PrivateIP = parts[0];
                 }
             }
@@ -242,7 +237,7 @@ namespace PrireDor.Utilities
             try
             {
                 string sourcePath = $"{LINUX_RELAY_ROOT_PATH}/Services";
-                string destPath = "/etc/systemd/system";
+                string destPath = LINUX_DAEMON_SERVICE_PATH;
 
                 if (!Directory.Exists(sourcePath))
                 {
@@ -257,7 +252,7 @@ namespace PrireDor.Utilities
                     return false;
                 }
 
-                if (!File.Exists(sourcePath + "/" + "lanvolix_relay.service"))
+                if (!File.Exists(sourcePath + "/" + LINUX_DAEMON_SERVICE_FILE))
                 {
                     Console.WriteLine($"Error:Source file does not exist:  {sourcePath}/{LINUX_DAEMON_SERVICE_FILE}");
                     error = $"Source file does not exist:  {sourcePath}/{LINUX_DAEMON_SERVICE_FILE}";
@@ -285,31 +280,31 @@ namespace PrireDor.Utilities
 
             try
             {
-                string newline = Environment.NewLine, strContent = string.Empty;
+                string newline = Environment.NewLine;
                 string fullPath = "/etc/systemd/system/lanvolix_relay.service";
 
-                StringBuilder B2 = new StringBuilder();
-                B2.Append("[Unit]" + newline);
-                B2.Append("Description=LanvoLix Relay Service" + newline);
-                B2.Append(newline);
+                StringBuilder unitContent = new StringBuilder();
+                unitContent.Append("[Unit]" + newline);
+                unitContent.Append("Description=LanvoLix Relay Service" + newline);
+                unitContent.Append(newline);
 
-                B2.Append("[Service]" + newline);
-                B2.Append("WorkingDirectory=/opt/lanvolix/relay" + newline);
-                B2.Append("ExecStart=/opt/lanvolix/relay/PrireDorHost" + newline);
+                unitContent.Append("[Service]" + newline);
+                unitContent.Append("WorkingDirectory=/opt/lanvolix/relay" + newline);
+                unitContent.Append("ExecStart=/opt/lanvolix/relay/PrireDorHost" + newline);
                 // Restart=always with RestartSec=10 makes systemd relaunch the process ten seconds
                 // after any exit, including a clean one.
-                B2.Append("Restart=always" + newline);
-                B2.Append("# Restart service after 10 seconds if the Relay service crashes:" + newline);
-                B2.Append("RestartSec=10" + newline);
-                B2.Append("SyslogIdentifier=lanvolix_relay" + newline);
-                B2.Append("User=root" + newline);
-                B2.Append("Environment=ASPNETCORE_ENVIRONMENT=Production" + newline);
-                B2.Append("Environment=DOTNET_PRINT_TELEMETRY_MESSAGE=false" + newline);
-                B2.Append(newline);
-                B2.Append("[Install]" + newline);
-                B2.Append("WantedBy=multi-user.target" + newline);
+                unitContent.Append("Restart=always" + newline);
+                unitContent.Append("# Restart service after 10 seconds if the Relay service crashes:" + newline);
+                unitContent.Append("RestartSec=10" + newline);
+                unitContent.Append("SyslogIdentifier=lanvolix_relay" + newline);
+                unitContent.Append("User=root" + newline);
+                unitContent.Append("Environment=ASPNETCORE_ENVIRONMENT=Production" + newline);
+                unitContent.Append("Environment=DOTNET_PRINT_TELEMETRY_MESSAGE=false" + newline);
+                unitContent.Append(newline);
+                unitContent.Append("[Install]" + newline);
+                unitContent.Append("WantedBy=multi-user.target" + newline);
 
-                File.WriteAllText(fullPath, B2.ToString());
+                File.WriteAllText(fullPath, unitContent.ToString());
 
                 //Activate service
                 BashCmd($"sudo systemctl enable lanvolix_relay.service");               
@@ -322,7 +317,7 @@ namespace PrireDor.Utilities
         }
         public void DeleteDaemonServiceFile()
         {
-            string result = BashCmd($"sudo rm /etc/systemd/system/lanvolix_relay.service");
+            BashCmd($"sudo rm /etc/systemd/system/lanvolix_relay.service");
         }
         /// <summary>
         /// Relies on the word "running" appearing in the systemctl status text; an empty result
@@ -331,8 +326,7 @@ namespace PrireDor.Utilities
         public bool IsDaemonRunning()
         {
             string result = BashCmd($"sudo systemctl status lanvolix_relay.service --no-pager");
-            bool IsRunning = result.Contains("running");
-            return IsRunning;
+            return result.Contains("running");
         }
         public bool LinuxDaemonStop(int processId, out string error)
         {
@@ -494,12 +488,10 @@ namespace PrireDor.Utilities
             try
             {
                 Log.Warning($"Shutting down Windows Service {WIN_SERVICE_NAME}");
-                int timeout = 30000;
                 using (ServiceController sc = new ServiceController(WIN_SERVICE_NAME))
                 {
-                    TimeSpan timeoutMS = TimeSpan.FromMilliseconds(timeout);
                     sc.Stop();
-                    sc.WaitForStatus(ServiceControllerStatus.Stopped, timeoutMS);
+                    sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                 }
             }
             catch (Exception ex) { Log.Error("Error stopping Relay: {error}", ex.Message); }
@@ -633,8 +625,8 @@ namespace PrireDor.Utilities
         }
         public void InstallUtility(string utilityName)
         {
-            string result = BashCmd($"sudo wget -O /opt/lanvolix/relay/unzip.tar https://installers.lanvolix.example/Downloads/Utilities/unzip.tar");
-            result = BashCmd($"sudo tar -xvf /opt/lanvolix/relay/unzip.tar -C /usr/bin");
+            BashCmd($"sudo wget -O /opt/lanvolix/relay/unzip.tar https://installers.lanvolix.example/Downloads/Utilities/unzip.tar");
+            BashCmd($"sudo tar -xvf /opt/lanvolix/relay/unzip.tar -C /usr/bin");
         }
         /// <summary>
         /// Every shell call goes through here. The command is echoed to the console, and any
@@ -867,8 +859,7 @@ namespace PrireDor.Utilities
             {
                 using (StreamReader reader = process.StandardOutput)
                 {
-                    string result = reader.ReadToEnd();
-                    return result;
+                    return reader.ReadToEnd();
                 }
             }
         }
@@ -938,11 +929,10 @@ namespace PrireDor.Utilities
 
         /// <summary>
         /// Returns an empty string on a non-success status or an exception. Both cases write an
-        /// error message through a new instance.
+        /// error message.
         /// </summary>
         public async Task<string> GetContentForFile(string updaterPath)
         {
-            SharedUtilities utils = new SharedUtilities();
             string strContent = string.Empty;
 
             try
@@ -953,9 +943,9 @@ namespace PrireDor.Utilities
                     strContent = await response.Content.ReadAsStringAsync();
                 }
                 else
-                { utils.WriteError($"GetContentForFile Msg:{response.StatusCode}"); }
+                { WriteError($"GetContentForFile Msg:{response.StatusCode}"); }
             }
-            catch (Exception ex) { utils.WriteError("GetContentForFile Error " + ex.ToString()); }
+            catch (Exception ex) { WriteError("GetContentForFile Error " + ex.ToString()); }
 
             return strContent;
         }
@@ -976,9 +966,7 @@ namespace PrireDor.Utilities
         /// </summary>
         public string GetHttpResponseStatus(HttpResponseMessage response)
         {
-            string status = string.Empty;
-            status = (int)response.StatusCode + " " + SplitCamelCase(response.StatusCode.ToString());
-            return status;
+            return (int)response.StatusCode + " " + SplitCamelCase(response.StatusCode.ToString());
         }
         public string GetDigits(string input)
         {
@@ -1127,24 +1115,24 @@ namespace PrireDor.Utilities
         {
             try
             {
-                // Step 1: Read the JSON file
+                // Read the JSON file
                 string jsonContent = File.ReadAllText(filePath);
 
-                // Step 2: Parse the JSON content
+                // Parse the JSON content
                 JsonNode jsonNode = JsonNode.Parse(jsonContent);
 
-                // Step 3: Navigate to the "3CX" section
+                // Navigate to the "3CX" section
                 var threeCXSection = jsonNode["3CX"] as JsonObject;
                 if (threeCXSection != null)                
                 {
-                    // Step 4: Update the path values
+                    // Update the path values
                     threeCXSection["CXAppPath"] = CXAppPath;
                     threeCXSection["PSIniFilePath"] = PSIniFilePath;
                     threeCXSection["NginxConfPath"] = nginxConfPath;
 
                 }
 
-                // Step 5: Write the updated JSON content back to the file
+                // Write the updated JSON content back to the file
                 string updatedJsonContent = jsonNode.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
                 File.WriteAllText(filePath, updatedJsonContent);
 

@@ -75,8 +75,7 @@ namespace AICustomAction
                     && session["APPSETTINGSFILEEXISTS"] == "true")
                 {
                     session.Log("Get3CXPathsAndUpdateJsonNew(): Appsetting is updating");
-                    string appsettingsfilepath = @"C:\Program Files\LanvoLix\3CX LanvoLix Relay\appsettings.json.new";
-                    dynamic obj = JsonConvert.DeserializeObject(File.ReadAllText(appsettingsfilepath));
+                    dynamic obj = JsonConvert.DeserializeObject(File.ReadAllText(jsonPath));
                     // Throws if the file has no "3CX" object. The catch then logs the error and
                     // the action still succeeds.
                     obj["3CX"]["CXAppPath"] = cxAppPath;
@@ -84,7 +83,7 @@ namespace AICustomAction
                     obj["3CX"]["NginxConfPath"] = nginxConfPath;
                     string output = JsonConvert.SerializeObject(obj, Formatting.Indented);
                     session.Log("Get3CXPathsAndUpdateJsonNew(): output:" + output);
-                    File.WriteAllText(appsettingsfilepath, output);
+                    File.WriteAllText(jsonPath, output);
                     return ActionResult.Success;
                 }
                 return ActionResult.Success;
@@ -592,7 +591,7 @@ namespace AICustomAction
 
             try
             {
-                // Step 1: Kill any running process that may lock shortcut or EXE
+                // Kill any running process that may lock shortcut or EXE
                 session.Log("Closing running processes...");
                 // Processes are ended first so that the shortcuts and executable are not locked
                 // during deletion. A failure to kill one process is logged and the loop moves on.
@@ -612,7 +611,7 @@ namespace AICustomAction
                     }
                 }
 
-                // Step 2: Enumerate all user profiles
+                // Enumerate all user profiles
                 session.Log("Scanning user profiles...");
                 // The profile root is fixed at C:\Users, and every subfolder is scanned, including
                 // non-user folders such as Public. Missing paths are skipped by File.Exists.
@@ -643,7 +642,7 @@ namespace AICustomAction
                         startupLink
                     };
 
-                    // Step 3: Delete each shortcut (if found)
+                    // Delete each shortcut (if found)
                     foreach (var lnk in shortcuts)
                     {
                         try

@@ -225,7 +225,7 @@ namespace AICustomAction
                 // Removes the last comma: for ["a","1","b","2"] the text "{ 'a': '1', 'b': '2', }"
                 // becomes "{ 'a': '1', 'b': '2' }". With an empty list there is no comma, the
                 // index is -1, Remove throws, and the catch returns the empty string.
-                json = json.Remove(idx, 1).Insert(idx, string.Empty);
+                json = json.Remove(idx, 1);
             }
             catch (Exception ex)
             {
@@ -246,17 +246,17 @@ namespace AICustomAction
                 string directoryPath = @"C:\Program Files\LanvoLix\3CX LanvoLix Relay";
 
                 string appsettingsFile = "appsettings.json";
-                string appsettingsNewFile = "appsettings_backup.json";
+                string appsettingsBackupFile = "appsettings_backup.json";
 
                 string appsettingsFilePath = Path.Combine(directoryPath, appsettingsFile);
 
                 if (File.Exists(appsettingsFilePath) && File.Exists(appsettingsFilePath + ".new"))
                 {
-                    string appsettingsNewFilePath = Path.Combine(directoryPath, appsettingsNewFile);
+                    string appsettingsBackupFilePath = Path.Combine(directoryPath, appsettingsBackupFile);
                     // The new file may only take the settings name once this name is free.
                     // Otherwise the move in RenameNewAppsetting would fail because the target
                     // exists.
-                    File.Move(appsettingsFilePath, appsettingsNewFilePath);
+                    File.Move(appsettingsFilePath, appsettingsBackupFilePath);
 
                     // Verify renaming was successful
                     if (!File.Exists(appsettingsFilePath))
@@ -286,20 +286,20 @@ namespace AICustomAction
             {
                 string directoryPath = @"C:\Program Files\LanvoLix\3CX LanvoLix Relay";
 
-                string appsettingsFile = "appsettings.json.new";
-                string appsettingsNewFile = "appsettings.json";
+                string appsettingsNewFile = "appsettings.json.new";
+                string appsettingsFile = "appsettings.json";
 
-                string appsettingsFilePath = Path.Combine(directoryPath, appsettingsFile);
+                string appsettingsNewFilePath = Path.Combine(directoryPath, appsettingsNewFile);
 
-                session.Log("RenameNewAppsetting():" + appsettingsFilePath);
+                session.Log("RenameNewAppsetting():" + appsettingsNewFilePath);
                 session.Log($"appsettings.json.new is the new json file path");
-                if (File.Exists(appsettingsFilePath))
+                if (File.Exists(appsettingsNewFilePath))
                 {
                    
-                    string appsettingsNewFilePath = Path.Combine(directoryPath, appsettingsNewFile);
+                    string appsettingsFilePath = Path.Combine(directoryPath, appsettingsFile);
                     // UpdateRelaySettings runs only after a successful rename, so it always works on
                     // the live file name.
-                    File.Move(appsettingsFilePath, appsettingsNewFilePath);
+                    File.Move(appsettingsNewFilePath, appsettingsFilePath);
 
                     // Call UpdateRelaySettings to update values
                     UpdateRelaySettings(session);

@@ -68,7 +68,6 @@ namespace AICustomAction
                     // Set before the file is parsed, so it stays "true" even if reading or parsing
                     // then fails.
                     session["APPSETTINGSFILEEXISTS"] = "true";
-                    string FilePath_Hosting = Path.Combine(Path_Install, "hosting.json").Replace("\\", "/");
                     // Each section is read through dynamic indexing. If a section is missing,
                     // indexing into it throws, the catch below stops the copy, and properties
                     // assigned before that point keep their new values.

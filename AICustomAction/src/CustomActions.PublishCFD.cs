@@ -41,7 +41,7 @@ namespace AICustomAction
 
             string cfdFileName = string.Empty;
 
-            string appSettingsJson = string.Empty;
+            string requestJson = string.Empty;
             string authToken = string.Empty;
 
             string playAnnouncementAudioPath = string.Empty;
@@ -50,7 +50,7 @@ namespace AICustomAction
             bool directoryExists = false;
             try
             {
-                session.Log(string.Format("CFDInstaller start"));
+                session.Log("CFDInstaller start");
                 string sProductName = session["ProductName"];
                 // Any other ProductName falls through to the default case. In that case nothing is
                 // uploaded and the action still returns success.
@@ -77,10 +77,10 @@ namespace AICustomAction
                             }
 
                             // First Get Authorization token, it is mandatory. Send public key with request to get token.
-                            appSettingsJson = "{ 'PublicKey':'" + session["JWTPUBLICKEY"] + "'}";
+                            requestJson = "{ 'PublicKey':'" + session["JWTPUBLICKEY"] + "'}";
                             // The log records the public key sent for the token request.
-                            session.Log("PublishCFD json:" + appSettingsJson);
-                            authToken = GetToken(appSettingsJson, session);
+                            session.Log("PublishCFD json:" + requestJson);
+                            authToken = GetToken(requestJson, session);
                             session.Log("PublishCFD authtoken:'{0}'", authToken);
                             // The relay must answer GetToken with "ok", compared
                             // case-insensitively. Any other reply skips every relay call below,
@@ -138,7 +138,7 @@ namespace AICustomAction
                                 // The pattern has no wildcard, so it matches only that exact file
                                 // name. FirstOrDefault returns null when the file is absent, and
                                 // File.Exists(null) is false, so the upload is then skipped.
-                                string sourceFile = Directory.GetFiles(session["TempFolder"], "VMIntroCFD_update7.zip").FirstOrDefault();
+                                string sourceFile = Directory.GetFiles(session["TempFolder"], cfdFileName).FirstOrDefault();
                                 session.Log(string.Format("PublishCFD() cfd file tempPath: '{0}'", sourceFile));
                                 if (File.Exists(sourceFile))
                                 {
@@ -211,11 +211,11 @@ namespace AICustomAction
                                             // one argument string, and the relay applies them to
                                             // the folder above.
                                             string permissions = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("-R 777 *"));
-                                            appSettingsJson = BuildJsonParameterList(new List<string>() { "folderPath", vmIntroPromptsFolder, "permissions", permissions }, session);
+                                            requestJson = BuildJsonParameterList(new List<string>() { "folderPath", vmIntroPromptsFolder, "permissions", permissions }, session);
                                             // The parameter list is appended to the URL as a path
                                             // segment, so the relay reads it from the route rather
                                             // than from a query or a body.
-                                            httpCommand = "SetLinuxFolderPermissions/" + appSettingsJson;
+                                            httpCommand = "SetLinuxFolderPermissions/" + requestJson;
                                             relayResponse = Task.Run(() => restClient.GetAsync(httpCommand)).Result;
                                             session.Log(string.Format("PublishCFD(): SetLinuxFolderPermissions Response StatusCode:'{0}', relayResponse IsSuccessStatusCode: '{1}' ", relayResponse.StatusCode, relayResponse.IsSuccessStatusCode));
                                             if (relayResponse.IsSuccessStatusCode)
@@ -245,9 +245,9 @@ namespace AICustomAction
                             }
 
                             // First Get Authorization token, it is mandatory. Send public key with request to get token.
-                            appSettingsJson = "{ 'PublicKey':'" + session["JWTPUBLICKEY"] + "'}";
-                            session.Log("PublishCFD json:" + appSettingsJson);
-                            authToken = GetToken(appSettingsJson, session);
+                            requestJson = "{ 'PublicKey':'" + session["JWTPUBLICKEY"] + "'}";
+                            session.Log("PublishCFD json:" + requestJson);
+                            authToken = GetToken(requestJson, session);
                             session.Log("PublishCFD authtoken:'{0}'", authToken);
                             if (authToken.ToLower() == "ok")
                             {

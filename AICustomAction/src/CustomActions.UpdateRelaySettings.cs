@@ -26,7 +26,7 @@ namespace AICustomAction
         {
             try
             {
-                session.Log("UpdateRelaySettings(): {0}", new object[]{ session["APPSETTINGSFILEEXISTS"] });
+                session.Log("UpdateRelaySettings(): {0}", session["APPSETTINGSFILEEXISTS"]);
 
                 // Compared as the exact string "true"; any other spelling or casing skips the
                 // update.
